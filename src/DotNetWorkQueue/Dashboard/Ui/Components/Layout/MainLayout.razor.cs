@@ -128,7 +128,7 @@ public class MainLayout : LayoutComponentBase
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(40, "\r\n        ");
                 __builder2.OpenComponent<global::MudBlazor.MudMainContent>(41);
-                __builder2.AddComponentParameter(42, "Class", (object)"pa-4");
+                __builder2.AddComponentParameter(42, "Class", (object)"pt-16 pa-4");
                 __builder2.AddAttribute(43, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                     __builder3.AddContent(44, Body);
                 }

@@ -1,0 +1,6 @@
+namespace DotNetWorkQueue.Dashboard.Ui.Models;
+
+public class EditMessageBodyRequest
+{
+    public string? Body { get; set; }
+}

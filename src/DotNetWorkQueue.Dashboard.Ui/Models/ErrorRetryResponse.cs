@@ -1,0 +1,7 @@
+namespace DotNetWorkQueue.Dashboard.Ui.Models;
+
+public class ErrorRetryResponse
+{
+    public string? ExceptionType { get; set; }
+    public int RetryCount { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace DotNetWorkQueue.Dashboard.Ui.Models;
+
+public class QueueFeaturesResponse
+{
+    public bool EnableDelayedProcessing { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace DotNetWorkQueue.Dashboard.Ui.Models;
+
+public class QueueInfoResponse
+{
+    public Guid Id { get; set; }
+    public string? QueueName { get; set; }
+}
