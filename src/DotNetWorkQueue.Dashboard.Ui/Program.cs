@@ -18,7 +18,6 @@ builder.Services.AddHttpClient<IDashboardApiClient, DashboardApiClient>(client =
 var authConfig = builder.Configuration.GetSection("DashboardAuth").Get<DashboardAuthConfig>() ?? new DashboardAuthConfig();
 builder.Services.AddSingleton(authConfig);
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
-builder.Services.AddCascadingAuthenticationState();
 
 var app = builder.Build();
 

@@ -68,5 +68,8 @@ public abstract class ComponentTest : BunitContext, IAsyncLifetime
 
     protected static string QueueRoute(string rest, string method = "GET") => $"{method} /api/queues/{QueueId}/{rest}";
 
+    protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
+        cut.FindAll("button").First(b => b.TextContent.Trim() == text);
+
     protected static object Page(params object[] items) => new { Items = items, TotalCount = items.Length };
 }

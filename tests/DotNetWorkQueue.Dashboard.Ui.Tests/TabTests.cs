@@ -1,0 +1,151 @@
+using System.Net;
+using System.Text.Json;
+using Bunit;
+using DotNetWorkQueue.Dashboard.Ui.Components.Shared;
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+
+namespace DotNetWorkQueue.Dashboard.Ui.Tests;
+
+public class TabTests : ComponentTest
+{
+    [Fact]
+    public void Messages_StatusFilterReloadsThatStatus_AndPagesFromZero()
+    {
+        Api.On(QueueRoute("messages"), () => Api.Calls.Last().Contains("status=2")
+            ? Page(new { QueueId = "1004", Status = 2 })
+            : new { Items = new[] { new { QueueId = "1001", Status = 0 } }, TotalCount = 30 });
+        Render<MudPopoverProvider>();
+        var tab = Render<MessagesTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client));
+
+        Assert.Equal($"GET /api/queues/{QueueId}/messages?pageIndex=0&pageSize=25", Api.Calls.Single());
+        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+        tab.WaitForAssertion(() => Assert.Contains("pageIndex=1&", Api.Calls.Last()));
+
+        tab.InvokeAsync(() => tab.FindComponent<MudSelect<int?>>().Instance.ValueChanged.InvokeAsync(2));
+
+        tab.WaitForAssertion(() => Assert.Contains("1004", tab.Find("tbody").TextContent));
+        Assert.EndsWith("pageIndex=0&pageSize=25&status=2", Api.Calls.Last());
+        Assert.Contains("Error", tab.Find("tbody").TextContent);
+    }
+
+    private IRenderedComponent<ErrorsTab> RenderErrors(Action? onDataChanged = null)
+    {
+        Api.On(QueueRoute("errors"), Page(new { QueueId = "1004", LastException = "timeout" }));
+        return Render<ErrorsTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
+            .Add(t => t.OnDataChanged, onDataChanged ?? (() => { })));
+    }
+
+    [Fact]
+    public void Errors_DeleteNeedsTwoClicks_AndRequeueAllReportsTheApisCount()
+    {
+        var changes = 0;
+        Api.On(QueueRoute("messages/1004", "DELETE"), HttpStatusCode.OK)
+            .On(QueueRoute("errors/requeue", "POST"), new { Count = 3 });
+        var tab = RenderErrors(() => changes++);
+
+        Button(tab, "Delete").Click();
+        Assert.DoesNotContain(Api.Calls, c => c.StartsWith("DELETE"));
+        Button(tab, "Confirm?").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Message deleted.", SnackbarMessages));
+        Assert.Contains($"DELETE /api/queues/{QueueId}/messages/1004", Api.Calls);
+
+        Button(tab, "Requeue All").Click();
+        Button(tab, "Click Again to Confirm").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Requeued 3 error(s).", SnackbarMessages));
+        Assert.Equal(2, changes);
+    }
+
+    [Fact]
+    public void Errors_ARefusedOrFailedActionIsReported()
+    {
+        Api.On(QueueRoute("messages/1004/requeue", "POST"), HttpStatusCode.Conflict)
+            .On(QueueRoute("errors", "DELETE"), HttpStatusCode.InternalServerError);
+        var tab = RenderErrors();
+
+        Button(tab, "Requeue").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Failed to requeue.", SnackbarMessages));
+
+        Button(tab, "Delete All").Click();
+        Button(tab, "Click Again to Confirm").Click();
+        tab.WaitForAssertion(() => Assert.Contains(SnackbarMessages, m => m.StartsWith("Failed: ")));
+        Assert.Contains("Delete All", tab.Markup);
+    }
+
+    [Fact]
+    public void History_PurgeNeedsTwoClicks_AndReloads()
+    {
+        Render<MudPopoverProvider>();
+        Api.On(QueueRoute("history"), Page(new { QueueId = "901", Status = 3, StatusName = "Error", ExceptionText = "boom at Handler" }))
+            .On(QueueRoute("history", "DELETE"), new { Deleted = 4 });
+        var tab = Render<HistoryTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar));
+        Assert.Contains("boom at Handler", tab.Find("tbody").TextContent);
+
+        Button(tab, "Purge History").Click();
+        Assert.DoesNotContain(Api.Calls, c => c.StartsWith("DELETE"));
+        Button(tab, "Click Again to Confirm").Click();
+
+        tab.WaitForAssertion(() => Assert.Contains("Purged 4 record(s).", SnackbarMessages));
+        Assert.Contains($"DELETE /api/queues/{QueueId}/history?olderThanDays=30", Api.Calls);
+        Assert.Equal(2, Api.Calls.Count(c => c.StartsWith("GET")));
+    }
+
+    [Fact]
+    public void Stale_ResetSendsTheMessage_AndTellsThePage()
+    {
+        var changes = 0;
+        Api.On(QueueRoute("stale"), Page(new { QueueId = "1009", Status = 1, HeartBeat = DateTimeOffset.Now.AddMinutes(-15) }))
+            .On(QueueRoute("messages/1009/reset", "POST"), HttpStatusCode.OK);
+        var tab = Render<StaleTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
+            .Add(t => t.OnDataChanged, () => changes++));
+        Assert.Equal($"GET /api/queues/{QueueId}/stale?thresholdSeconds=60&pageIndex=0&pageSize=25", Api.Calls.Single());
+
+        Button(tab, "Reset").Click();
+
+        tab.WaitForAssertion(() => Assert.Contains("Message reset.", SnackbarMessages));
+        Assert.Contains($"POST /api/queues/{QueueId}/messages/1009/reset", Api.Calls);
+        Assert.Equal(1, changes);
+    }
+
+    [Fact]
+    public void Consumers_ListsEachConsumer_ByNameOrShortId()
+    {
+        var unnamed = Guid.Parse("3f2a9c1e-0000-4000-8000-000000000001");
+        Api.On(QueueRoute("consumers"), new object[]
+        {
+            new { ConsumerId = Guid.NewGuid(), FriendlyName = "order-worker", MachineName = "APP-01", ProcessId = 4120, MessagesProcessed = 1234567, RegisteredAt = DateTimeOffset.Now.AddHours(-26) },
+            new { ConsumerId = unnamed, MachineName = "APP-02", ProcessId = 5872, RegisteredAt = DateTimeOffset.Now.AddMinutes(-90) }
+        });
+
+        var tab = Render<ConsumersTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client));
+
+        var rows = tab.FindAll("tbody tr");
+        Assert.Equal(2, rows.Count);
+        Assert.Contains("order-worker", rows[0].TextContent);
+        Assert.Contains("1d 2h", rows[0].TextContent);
+        Assert.Contains("3f2a9c1e", rows[1].TextContent);
+        Assert.Contains("1h 30m", rows[1].TextContent);
+    }
+
+    [Fact]
+    public void Drawer_SaveSendsTheEditedBody_AndIgnoresABlankOne()
+    {
+        Api.On(QueueRoute("messages/1001"), new { QueueId = "1001", Status = 0 })
+            .On(QueueRoute("messages/1001/body"), new { Body = "{\"a\":1}", TypeName = "Shop.OrderPlaced" })
+            .On(QueueRoute("messages/1001/body", "PUT"), HttpStatusCode.OK);
+        var drawer = Render<MessageDetailDrawer>(p => p.Add(d => d.QueueId, QueueId).Add(d => d.MessageId, "1001").Add(d => d.Open, true)
+            .Add(d => d.Api, Api.Client).Add(d => d.Snackbar, Snackbar));
+        drawer.WaitForAssertion(() => Assert.Contains("Type: Shop.OrderPlaced", drawer.Markup));
+
+        Button(drawer, "Edit Body").Click();
+        drawer.Find("textarea").Change("  ");
+        Button(drawer, "Save").Click();
+        Assert.DoesNotContain(Api.Calls, c => c.StartsWith("PUT"));
+
+        drawer.Find("textarea").Change("{\"a\":2}");
+        Button(drawer, "Save").Click();
+
+        drawer.WaitForAssertion(() => Assert.Contains("Body updated.", SnackbarMessages));
+        Assert.Equal("{\"a\":2}", JsonDocument.Parse(Api.Bodies.Single()).RootElement.GetProperty("body").GetString());
+    }
+}
