@@ -54,6 +54,16 @@ public class AppTests(WebApplicationFactory<Program> factory) : IClassFixture<We
     }
 
     [Fact]
+    public async Task Root_ServesHomeInsideMainLayout()
+    {
+        var page = await factory.CreateClient().GetStringAsync("/");
+
+        Assert.Contains("DotNetWorkQueue Dashboard", page);
+        Assert.Contains("<title>Dashboard - Connections</title>", page);
+        Assert.Contains("components-reconnect-modal", page);
+    }
+
+    [Fact]
     public async Task UnknownAddress_ShowsNotFound_AndErrorPageShowsTheRequestId()
     {
         var client = factory.CreateClient();
@@ -112,6 +122,12 @@ public class MainLayoutTests : ComponentTest
         Assert.Contains("page body", layout.Markup);
         Assert.Contains("DotNetWorkQueue Dashboard", layout.Markup);
         Assert.Empty(layout.FindAll("button[title='Sign out']"));
+        bool DrawerOpen() => layout.Find(".mud-drawer").ClassList.Contains("mud-drawer--open");
+        var wasOpen = DrawerOpen();
+        layout.Find("header button").Click();
+        Assert.NotEqual(wasOpen, DrawerOpen());
+        layout.Find("header button").Click();
+        Assert.Equal(wasOpen, DrawerOpen());
         Assert.Equal("http://localhost/", Services.GetRequiredService<NavigationManager>().Uri);
     }
 }
