@@ -21,7 +21,10 @@ public class FakeApi : HttpMessageHandler
 
     public DashboardApiClient Client => new(new HttpClient(this) { BaseAddress = new Uri("http://api.test/") });
 
-    /// <summary>The answer is serialized as JSON, or sent as the status when it is an HttpStatusCode.</summary>
+    /// <summary>
+    /// The answer is serialized as JSON, or sent as the status when it is an HttpStatusCode; a
+    /// Task&lt;object?&gt; answer is awaited first.
+    /// </summary>
     public FakeApi On(string route, Func<object?> answer)
     {
         _routes[route] = answer;
@@ -38,6 +41,8 @@ public class FakeApi : HttpMessageHandler
         if (!_routes.TryGetValue($"{request.Method} {request.RequestUri.AbsolutePath}", out var answer))
             return new HttpResponseMessage(HttpStatusCode.NotFound);
         var value = answer();
+        if (value is Task<object?> pending)
+            value = await pending;
         return value is HttpStatusCode status
             ? new HttpResponseMessage(status)
             : new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(value) };

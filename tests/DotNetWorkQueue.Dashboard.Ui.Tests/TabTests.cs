@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using Bunit;
+using Bunit.Extensions.WaitForHelpers;
 using DotNetWorkQueue.Dashboard.Ui.Components.Shared;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
@@ -29,9 +30,9 @@ public class TabTests : ComponentTest
         Assert.Contains("Error", tab.Find("tbody").TextContent);
     }
 
-    private IRenderedComponent<ErrorsTab> RenderErrors(Action? onDataChanged = null)
+    private IRenderedComponent<ErrorsTab> RenderErrors(Action? onDataChanged = null, int totalCount = 1)
     {
-        Api.On(QueueRoute("errors"), Page(new { QueueId = "1004", LastException = "timeout" }));
+        Api.On(QueueRoute("errors"), new { Items = new[] { new { QueueId = "1004", LastException = "timeout" } }, TotalCount = totalCount });
         return Render<ErrorsTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
             .Add(t => t.OnDataChanged, onDataChanged ?? (() => { })));
     }
@@ -57,14 +58,38 @@ public class TabTests : ComponentTest
     }
 
     [Fact]
+    public void Errors_BulkActionsReloadFromTheFirstPage()
+    {
+        Api.On(QueueRoute("errors", "DELETE"), new { Deleted = 30 })
+            .On(QueueRoute("errors/requeue", "POST"), new { Count = 30 });
+        var tab = RenderErrors(totalCount: 30);
+
+        foreach (var action in new[] { "Delete All", "Requeue All" })
+        {
+            tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+            tab.WaitForAssertion(() => Assert.Contains("pageIndex=1&", Api.Calls.Last()));
+            Button(tab, action).Click();
+            Button(tab, "Click Again to Confirm").Click();
+            tab.WaitForAssertion(() => Assert.Contains("pageIndex=0&", Api.Calls.Last()));
+        }
+    }
+
+    [Fact]
     public void Errors_ARefusedOrFailedActionIsReported()
     {
-        Api.On(QueueRoute("messages/1004/requeue", "POST"), HttpStatusCode.Conflict)
+        var requeues = 0;
+        Api.On(QueueRoute("messages/1004/requeue", "POST"), () => requeues++ == 0 ? HttpStatusCode.Conflict : throw new HttpRequestException("API down"))
+            .On(QueueRoute("messages/1004", "DELETE"), () => throw new HttpRequestException("Connection reset"))
             .On(QueueRoute("errors", "DELETE"), HttpStatusCode.InternalServerError);
         var tab = RenderErrors();
 
         Button(tab, "Requeue").Click();
         tab.WaitForAssertion(() => Assert.Contains("Failed to requeue.", SnackbarMessages));
+        Button(tab, "Requeue").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Failed: API down", SnackbarMessages));
+        Button(tab, "Delete").Click();
+        Button(tab, "Confirm?").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Failed: Connection reset", SnackbarMessages));
 
         Button(tab, "Delete All").Click();
         Button(tab, "Click Again to Confirm").Click();
@@ -76,10 +101,11 @@ public class TabTests : ComponentTest
     public void History_PurgeNeedsTwoClicks_AndReloads()
     {
         Render<MudPopoverProvider>();
-        Api.On(QueueRoute("history"), Page(new { QueueId = "901", Status = 3, StatusName = "Error", ExceptionText = "boom at Handler" }))
+        Api.On(QueueRoute("history"), new { Items = new[] { new { QueueId = "901", Status = 3, StatusName = "Error", ExceptionText = "boom at Handler" } }, TotalCount = 30 })
             .On(QueueRoute("history", "DELETE"), new { Deleted = 4 });
         var tab = Render<HistoryTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar));
         Assert.Contains("boom at Handler", tab.Find("tbody").TextContent);
+        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
 
         Button(tab, "Purge History").Click();
         Assert.DoesNotContain(Api.Calls, c => c.StartsWith("DELETE"));
@@ -87,15 +113,17 @@ public class TabTests : ComponentTest
 
         tab.WaitForAssertion(() => Assert.Contains("Purged 4 record(s).", SnackbarMessages));
         Assert.Contains($"DELETE /api/queues/{QueueId}/history?olderThanDays=30", Api.Calls);
-        Assert.Equal(2, Api.Calls.Count(c => c.StartsWith("GET")));
+        Assert.Equal(3, Api.Calls.Count(c => c.StartsWith("GET")));
+        Assert.Contains("pageIndex=0&", Api.Calls.Last());
     }
 
     [Fact]
     public void Stale_ResetSendsTheMessage_AndTellsThePage()
     {
         var changes = 0;
-        Api.On(QueueRoute("stale"), Page(new { QueueId = "1009", Status = 1, HeartBeat = DateTimeOffset.Now.AddMinutes(-15) }))
-            .On(QueueRoute("messages/1009/reset", "POST"), HttpStatusCode.OK);
+        Api.On(QueueRoute("stale"), new { Items = new[] { new { QueueId = "1009", Status = 1, HeartBeat = DateTimeOffset.Now.AddMinutes(-15) } }, TotalCount = 30 })
+            .On(QueueRoute("messages/1009/reset", "POST"), () => changes == 0 ? HttpStatusCode.OK : throw new HttpRequestException("API down"))
+            .On(QueueRoute("stale/reset", "POST"), new { Count = 30 });
         var tab = Render<StaleTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
             .Add(t => t.OnDataChanged, () => changes++));
         Assert.Equal($"GET /api/queues/{QueueId}/stale?thresholdSeconds=60&pageIndex=0&pageSize=25", Api.Calls.Single());
@@ -105,6 +133,15 @@ public class TabTests : ComponentTest
         tab.WaitForAssertion(() => Assert.Contains("Message reset.", SnackbarMessages));
         Assert.Contains($"POST /api/queues/{QueueId}/messages/1009/reset", Api.Calls);
         Assert.Equal(1, changes);
+
+        Button(tab, "Reset").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Failed: API down", SnackbarMessages));
+
+        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+        Button(tab, "Reset All").Click();
+        Button(tab, "Click Again to Confirm").Click();
+        tab.WaitForAssertion(() => Assert.Contains("Reset 30 stale message(s).", SnackbarMessages));
+        Assert.Contains("pageIndex=0&", Api.Calls.Last());
     }
 
     [Fact]
@@ -147,5 +184,27 @@ public class TabTests : ComponentTest
 
         drawer.WaitForAssertion(() => Assert.Contains("Body updated.", SnackbarMessages));
         Assert.Equal("{\"a\":2}", JsonDocument.Parse(Api.Bodies.Single()).RootElement.GetProperty("body").GetString());
+    }
+
+    [Fact]
+    public void Drawer_ALateAnswerForThePreviousMessageIsDropped_AndAFailedActionIsReported()
+    {
+        var firstBody = new TaskCompletionSource<object?>();
+        Api.On(QueueRoute("messages/1001"), new { QueueId = "1001", Status = 0 })
+            .On(QueueRoute("messages/1001/body"), () => firstBody.Task)
+            .On(QueueRoute("messages/1002"), new { QueueId = "1002", Status = 2 })
+            .On(QueueRoute("messages/1002/body"), new { Body = "{}", TypeName = "Shop.PaymentFailed" })
+            .On(QueueRoute("messages/1002/requeue", "POST"), () => throw new HttpRequestException("API down"));
+        var drawer = Render<MessageDetailDrawer>(p => p.Add(d => d.QueueId, QueueId).Add(d => d.MessageId, "1001").Add(d => d.Open, true)
+            .Add(d => d.Api, Api.Client).Add(d => d.Snackbar, Snackbar));
+        drawer.WaitForAssertion(() => Assert.Contains($"GET /api/queues/{QueueId}/messages/1001/body", Api.Calls));
+
+        drawer.Render(p => p.Add(d => d.MessageId, "1002"));
+        drawer.WaitForAssertion(() => Assert.Contains("Type: Shop.PaymentFailed", drawer.Markup));
+        firstBody.SetResult(new { Body = "{}", TypeName = "Shop.OrderPlaced" });
+        Assert.Throws<WaitForFailedException>(() => drawer.WaitForState(() => drawer.Markup.Contains("Shop.OrderPlaced"), TimeSpan.FromSeconds(1)));
+
+        Button(drawer, "Requeue").Click();
+        drawer.WaitForAssertion(() => Assert.Contains("Error: API down", SnackbarMessages));
     }
 }

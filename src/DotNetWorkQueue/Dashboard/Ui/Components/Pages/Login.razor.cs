@@ -146,8 +146,8 @@ public class Login : ComponentBase
     private async Task Submit()
     {
         // Blank or whitespace-only input is ignored silently, with no message and no change to the
-        // button.
-        if (string.IsNullOrWhiteSpace(_username) || string.IsNullOrWhiteSpace(_password))
+        // button, as is Enter while a sign-in is already being posted.
+        if (_submitting || string.IsNullOrWhiteSpace(_username) || string.IsNullOrWhiteSpace(_password))
             return;
         _submitting = true;
         // Credentials are handed to a page script that posts them to the auth endpoint, since a

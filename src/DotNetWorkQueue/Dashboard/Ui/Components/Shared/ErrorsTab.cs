@@ -123,9 +123,12 @@ public class ErrorsTab : ComponentBase
             head.OpenComponent<MudTh>(52);
             head.AddAttribute(53, "ChildContent", (RenderFragment)(text => text.AddContent(54, "Exception")));
             head.CloseComponent();
-            head.OpenComponent<MudTh>(56);
-            head.AddAttribute(57, "ChildContent", (RenderFragment)(text => text.AddContent(58, "Actions")));
-            head.CloseComponent();
+            if (!ReadOnly)
+            {
+                head.OpenComponent<MudTh>(56);
+                head.AddAttribute(57, "ChildContent", (RenderFragment)(text => text.AddContent(58, "Actions")));
+                head.CloseComponent();
+            }
         }));
         // The row template reads ReadOnly and the confirm fields at render time. Changing them
         // re-renders every row.
@@ -168,8 +171,8 @@ public class ErrorsTab : ComponentBase
             }));
             row.CloseComponent();
 
-            // In read-only mode the Actions cell is left out of every row, but the "Actions"
-            // header column is still rendered.
+            // In read-only mode the Actions cell is left out of every row, as is the "Actions"
+            // header column.
             if (!ReadOnly)
             {
                 row.OpenComponent<MudTd>(83);
@@ -289,20 +292,27 @@ public class ErrorsTab : ComponentBase
     private async Task RequeueMessage(string id)
     {
         if (id is null) return;
-        // Exceptions from this call are not caught here, unlike the bulk actions. Only a false
-        // result produces the failure snackbar.
-        var success = await Api.RequeueMessageAsync(QueueId, id);
-        if (success)
+        // A false result produces the failure snackbar; an exception, such as the API being down,
+        // is shown with its message, as for the bulk actions.
+        try
         {
-            Snackbar.Add("Message requeued.", Severity.Success);
-            // The list is reloaded before the parent is notified, so the parent sees a refreshed
-            // tab.
-            await LoadErrors();
-            await OnDataChanged.InvokeAsync();
+            var success = await Api.RequeueMessageAsync(QueueId, id);
+            if (success)
+            {
+                Snackbar.Add("Message requeued.", Severity.Success);
+                // The list is reloaded before the parent is notified, so the parent sees a refreshed
+                // tab.
+                await LoadErrors();
+                await OnDataChanged.InvokeAsync();
+            }
+            else
+            {
+                Snackbar.Add("Failed to requeue.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to requeue.", Severity.Error);
+            Snackbar.Add($"Failed: {ex.Message}", Severity.Error);
         }
     }
 
@@ -320,16 +330,23 @@ public class ErrorsTab : ComponentBase
         // retry.
         _confirmDeleteId = null;
 
-        var success = await Api.DeleteMessageAsync(QueueId, id);
-        if (success)
+        try
         {
-            Snackbar.Add("Message deleted.", Severity.Success);
-            await LoadErrors();
-            await OnDataChanged.InvokeAsync();
+            var success = await Api.DeleteMessageAsync(QueueId, id);
+            if (success)
+            {
+                Snackbar.Add("Message deleted.", Severity.Success);
+                await LoadErrors();
+                await OnDataChanged.InvokeAsync();
+            }
+            else
+            {
+                Snackbar.Add("Failed to delete.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to delete.", Severity.Error);
+            Snackbar.Add($"Failed: {ex.Message}", Severity.Error);
         }
     }
 
@@ -352,6 +369,8 @@ public class ErrorsTab : ComponentBase
             // The count comes from the API result, not from _totalCount. The snackbar reports what
             // the server actually requeued.
             Snackbar.Add($"Requeued {result.Count} error(s).", Severity.Success);
+            // The requeued errors leave this list, so it is reloaded from the first page.
+            _pageIndex = 0;
             await LoadErrors();
             await OnDataChanged.InvokeAsync();
         }
@@ -374,8 +393,9 @@ public class ErrorsTab : ComponentBase
         {
             var result = await Api.DeleteAllErrorsAsync(QueueId);
             Snackbar.Add($"Deleted {result.Deleted} error(s).", Severity.Success);
-            // After a bulk delete the list is reloaded at the same _pageIndex. That page may now
-            // be past the end, leaving the table empty while the total shows 0.
+            // After a bulk delete the list is reloaded from the first page, since a later page
+            // would now be past the end.
+            _pageIndex = 0;
             await LoadErrors();
             await OnDataChanged.InvokeAsync();
         }

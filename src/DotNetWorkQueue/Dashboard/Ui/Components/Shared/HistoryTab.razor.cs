@@ -386,8 +386,9 @@ public class HistoryTab : ComponentBase
             // The 30 is passed as a fixed argument; what it means is decided by the API.
             var result = await Api.PurgeHistoryAsync(QueueId, 30);
             Snackbar.Add($"Purged {result.Deleted} record(s).", Severity.Success);
-            // Reloads so the total and the page reflect the deletion. If the current page is now
-            // past the end, it comes back empty rather than moving back.
+            // Reloads from the first page so the total and the page reflect the deletion, since
+            // the current page may now be past the end.
+            _pageIndex = 0;
             await LoadHistory();
         }
         catch (Exception ex)

@@ -599,6 +599,9 @@ public class MessageDetailDrawer : ComponentBase
     /// </summary>
     private async Task LoadMessage()
     {
+        // The id this load is for. When the parent switches to another message while a call is
+        // pending, the late answer no longer matches _lastLoadedMessageId and is dropped.
+        var id = MessageId!;
         _loading = true;
         _bodyLoading = true;
         _headersLoading = true;
@@ -614,10 +617,13 @@ public class MessageDetailDrawer : ComponentBase
         {
             // MessageId is assumed non-null here. OnParametersSetAsync only calls this with a
             // non-null id, and the actions reuse the id already loaded.
-            _message = await Api.GetMessageDetailAsync(QueueId, MessageId!);
+            var message = await Api.GetMessageDetailAsync(QueueId, id);
+            if (id != _lastLoadedMessageId) return;
+            _message = message;
         }
         catch (Exception ex)
         {
+            if (id != _lastLoadedMessageId) return;
             // Only the detail call's failure is shown. It stops the message content rendering,
             // since _message stays null.
             _detailError = ex.Message;
@@ -627,40 +633,49 @@ public class MessageDetailDrawer : ComponentBase
 
         // The three loads start before any await so they run concurrently. Each one sets its own
         // field and re-renders when done, so sections appear in whatever order they finish.
-        var bodyTask = LoadBody();
-        var headersTask = LoadHeaders();
-        var retriesTask = LoadRetries();
+        var bodyTask = LoadBody(id);
+        var headersTask = LoadHeaders(id);
+        var retriesTask = LoadRetries(id);
         // The sub-loads still run when the detail failed. Their results stay unseen because the
         // error branch renders instead of the content.
         await Task.WhenAll(bodyTask, headersTask, retriesTask);
     }
 
-    private async Task LoadBody()
+    private async Task LoadBody(string id)
     {
         // If this fails, _body stays null and the body section shows only its title.
-        try { _body = await Api.GetMessageBodyAsync(QueueId, MessageId!); }
+        var body = _body;
+        try { body = await Api.GetMessageBodyAsync(QueueId, id); }
         catch { /* body loading is best-effort */ }
+        if (id != _lastLoadedMessageId) return;
+        _body = body;
         // Cleared whether the call succeeded or not. Otherwise the spinner would stay forever
         // after a failure.
         _bodyLoading = false;
         StateHasChanged();
     }
 
-    private async Task LoadHeaders()
+    private async Task LoadHeaders(string id)
     {
         // If this fails, _headers stays null, which renders "No headers.".
-        try { _headers = await Api.GetMessageHeadersAsync(QueueId, MessageId!); }
+        var headers = _headers;
+        try { headers = await Api.GetMessageHeadersAsync(QueueId, id); }
         catch { /* headers loading is best-effort */ }
+        if (id != _lastLoadedMessageId) return;
+        _headers = headers;
         _headersLoading = false;
         StateHasChanged();
     }
 
-    private async Task LoadRetries()
+    private async Task LoadRetries(string id)
     {
         // There is no loading flag for retries. The section is simply absent until a non-empty
         // list arrives.
-        try { _retries = await Api.GetMessageRetriesAsync(QueueId, MessageId!); }
+        var retries = _retries;
+        try { retries = await Api.GetMessageRetriesAsync(QueueId, id); }
         catch { /* retries loading is best-effort */ }
+        if (id != _lastLoadedMessageId) return;
+        _retries = retries;
         StateHasChanged();
     }
 
@@ -687,49 +702,70 @@ public class MessageDetailDrawer : ComponentBase
 
         // Disarmed before the call, so a failure needs two clicks again.
         _confirmDelete = false;
-        var success = await Api.DeleteMessageAsync(QueueId, MessageId!);
-        if (success)
+        try
         {
-            Snackbar.Add("Message deleted.", Severity.Success);
-            await OnDataChanged.InvokeAsync();
-            // The drawer closes after a delete because the message no longer exists to reload.
-            await OpenChanged.InvokeAsync(false);
+            var success = await Api.DeleteMessageAsync(QueueId, MessageId!);
+            if (success)
+            {
+                Snackbar.Add("Message deleted.", Severity.Success);
+                await OnDataChanged.InvokeAsync();
+                // The drawer closes after a delete because the message no longer exists to reload.
+                await OpenChanged.InvokeAsync(false);
+            }
+            else
+            {
+                Snackbar.Add("Failed to delete.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to delete.", Severity.Error);
+            Snackbar.Add($"Error: {ex.Message}", Severity.Error);
         }
     }
 
     private async Task RequeueMessage()
     {
-        var success = await Api.RequeueMessageAsync(QueueId, MessageId!);
-        if (success)
+        try
         {
-            Snackbar.Add("Message requeued.", Severity.Success);
-            await OnDataChanged.InvokeAsync();
-            // Reloads so the new status shows. The button set then changes, which hides Requeue
-            // once the status leaves 2.
-            await LoadMessage();
+            var success = await Api.RequeueMessageAsync(QueueId, MessageId!);
+            if (success)
+            {
+                Snackbar.Add("Message requeued.", Severity.Success);
+                await OnDataChanged.InvokeAsync();
+                // Reloads so the new status shows. The button set then changes, which hides Requeue
+                // once the status leaves 2.
+                await LoadMessage();
+            }
+            else
+            {
+                Snackbar.Add("Failed to requeue.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to requeue.", Severity.Error);
+            Snackbar.Add($"Error: {ex.Message}", Severity.Error);
         }
     }
 
     private async Task ResetMessage()
     {
-        var success = await Api.ResetMessageAsync(QueueId, MessageId!);
-        if (success)
+        try
         {
-            Snackbar.Add("Message reset.", Severity.Success);
-            await OnDataChanged.InvokeAsync();
-            await LoadMessage();
+            var success = await Api.ResetMessageAsync(QueueId, MessageId!);
+            if (success)
+            {
+                Snackbar.Add("Message reset.", Severity.Success);
+                await OnDataChanged.InvokeAsync();
+                await LoadMessage();
+            }
+            else
+            {
+                Snackbar.Add("Failed to reset.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to reset.", Severity.Error);
+            Snackbar.Add($"Error: {ex.Message}", Severity.Error);
         }
     }
 
@@ -742,15 +778,22 @@ public class MessageDetailDrawer : ComponentBase
         if (_cancelRequested) return;
         // The flag is set only after success. Clicks made while the call is pending can each send
         // a request.
-        var success = await Api.CancelMessageAsync(QueueId, MessageId!);
-        if (success)
+        try
         {
-            Snackbar.Add("Cancellation requested. The handler must check the token to stop.", Severity.Info);
-            _cancelRequested = true;
+            var success = await Api.CancelMessageAsync(QueueId, MessageId!);
+            if (success)
+            {
+                Snackbar.Add("Cancellation requested. The handler must check the token to stop.", Severity.Info);
+                _cancelRequested = true;
+            }
+            else
+            {
+                Snackbar.Add("Could not cancel — message may not be processing or no consumer is in-process.", Severity.Warning);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Could not cancel — message may not be processing or no consumer is in-process.", Severity.Warning);
+            Snackbar.Add($"Error: {ex.Message}", Severity.Error);
         }
     }
 
@@ -794,7 +837,7 @@ public class MessageDetailDrawer : ComponentBase
                 _editMode = false;
                 // Only the body is reloaded, since an edit does not change the detail, headers or
                 // retries.
-                await LoadBody();
+                await LoadBody(MessageId!);
             }
             else
             {
@@ -823,7 +866,7 @@ public class MessageDetailDrawer : ComponentBase
         try
         {
             // Parse throws on invalid JSON, and the catch below falls back to the raw text.
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             return JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true });
         }
         catch

@@ -126,9 +126,12 @@ public class StaleTab : ComponentBase
             header.AddAttribute(57, "ChildContent", (RenderFragment)(th => th.AddContent(58, "HeartBeat")));
             header.CloseComponent();
             header.AddMarkupContent(59, "\r\n        ");
-            header.OpenComponent<MudTh>(60);
-            header.AddAttribute(61, "ChildContent", (RenderFragment)(th => th.AddContent(62, "Actions")));
-            header.CloseComponent();
+            if (!ReadOnly)
+            {
+                header.OpenComponent<MudTh>(60);
+                header.AddAttribute(61, "ChildContent", (RenderFragment)(th => th.AddContent(62, "Actions")));
+                header.CloseComponent();
+            }
         }));
         builder.AddAttribute(63, "RowTemplate", (RenderFragment<MessageResponse>)(context => row =>
         {
@@ -182,8 +185,7 @@ public class StaleTab : ComponentBase
             }));
             row.CloseComponent();
 
-            // In read-only mode the action cell is left out, while the "Actions" header column
-            // still renders.
+            // In read-only mode the action cell is left out, as is the "Actions" header column.
             if (!ReadOnly)
             {
                 row.OpenComponent<MudTd>(93);
@@ -315,8 +317,9 @@ public class StaleTab : ComponentBase
             // passed, so which messages count as stale here is up to the API.
             var result = await Api.ResetAllStaleAsync(QueueId);
             Snackbar.Add($"Reset {result.Count} stale message(s).", Severity.Success);
-            // Reloads before notifying the parent so this tab's list and count are current when
-            // the parent reacts.
+            // Reloads from the first page before notifying the parent so this tab's list and count
+            // are current when the parent reacts.
+            _pageIndex = 0;
             await LoadMessages();
             await OnDataChanged.InvokeAsync();
         }
@@ -335,16 +338,23 @@ public class StaleTab : ComponentBase
         }
 
         // A false result is reported as a failure and the list is not reloaded.
-        var success = await Api.ResetMessageAsync(QueueId, id);
-        if (success)
+        try
         {
-            Snackbar.Add("Message reset.", Severity.Success);
-            await LoadMessages();
-            await OnDataChanged.InvokeAsync();
+            var success = await Api.ResetMessageAsync(QueueId, id);
+            if (success)
+            {
+                Snackbar.Add("Message reset.", Severity.Success);
+                await LoadMessages();
+                await OnDataChanged.InvokeAsync();
+            }
+            else
+            {
+                Snackbar.Add("Failed to reset.", Severity.Error);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            Snackbar.Add("Failed to reset.", Severity.Error);
+            Snackbar.Add($"Failed: {ex.Message}", Severity.Error);
         }
     }
 
