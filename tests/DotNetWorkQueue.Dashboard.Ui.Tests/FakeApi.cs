@@ -76,5 +76,11 @@ public abstract class ComponentTest : BunitContext, IAsyncLifetime
     protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
         cut.FindAll("button").First(b => b.TextContent.Trim() == text);
 
-    protected static object Page(params object[] items) => new { Items = items, TotalCount = items.Length };
+    protected static object Page(params object[] items) => PageOf(items.Length, items);
+
+    /// <summary>One page of items out of totalCount, so that a tab with more than 25 shows its pagination.</summary>
+    protected static object PageOf(int totalCount, params object[] items) => new { Items = items, TotalCount = totalCount };
+
+    protected static void GoToPage<T>(IRenderedComponent<T> cut, int page) where T : Microsoft.AspNetCore.Components.IComponent =>
+        cut.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == page.ToString()).Click();
 }

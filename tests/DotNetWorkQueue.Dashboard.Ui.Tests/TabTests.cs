@@ -15,12 +15,12 @@ public class TabTests : ComponentTest
     {
         Api.On(QueueRoute("messages"), () => Api.Calls.Last().Contains("status=2")
             ? Page(new { QueueId = "1004", Status = 2 })
-            : new { Items = new[] { new { QueueId = "1001", Status = 0 } }, TotalCount = 30 });
+            : PageOf(30, new { QueueId = "1001", Status = 0 }));
         Render<MudPopoverProvider>();
         var tab = Render<MessagesTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client));
 
         Assert.Equal($"GET /api/queues/{QueueId}/messages?pageIndex=0&pageSize=25", Api.Calls.Single());
-        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+        GoToPage(tab, 2);
         tab.WaitForAssertion(() => Assert.Contains("pageIndex=1&", Api.Calls.Last()));
 
         tab.InvokeAsync(() => tab.FindComponent<MudSelect<int?>>().Instance.ValueChanged.InvokeAsync(2));
@@ -32,7 +32,7 @@ public class TabTests : ComponentTest
 
     private IRenderedComponent<ErrorsTab> RenderErrors(Action? onDataChanged = null, int totalCount = 1)
     {
-        Api.On(QueueRoute("errors"), new { Items = new[] { new { QueueId = "1004", LastException = "timeout" } }, TotalCount = totalCount });
+        Api.On(QueueRoute("errors"), PageOf(totalCount, new { QueueId = "1004", LastException = "timeout" }));
         return Render<ErrorsTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
             .Add(t => t.OnDataChanged, onDataChanged ?? (() => { })));
     }
@@ -66,7 +66,7 @@ public class TabTests : ComponentTest
 
         foreach (var action in new[] { "Delete All", "Requeue All" })
         {
-            tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+            GoToPage(tab, 2);
             tab.WaitForAssertion(() => Assert.Contains("pageIndex=1&", Api.Calls.Last()));
             Button(tab, action).Click();
             Button(tab, "Click Again to Confirm").Click();
@@ -101,11 +101,11 @@ public class TabTests : ComponentTest
     public void History_PurgeNeedsTwoClicks_AndReloads()
     {
         Render<MudPopoverProvider>();
-        Api.On(QueueRoute("history"), new { Items = new[] { new { QueueId = "901", Status = 3, StatusName = "Error", ExceptionText = "boom at Handler" } }, TotalCount = 30 })
+        Api.On(QueueRoute("history"), PageOf(30, new { QueueId = "901", Status = 3, StatusName = "Error", ExceptionText = "boom at Handler" }))
             .On(QueueRoute("history", "DELETE"), new { Deleted = 4 });
         var tab = Render<HistoryTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar));
         Assert.Contains("boom at Handler", tab.Find("tbody").TextContent);
-        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+        GoToPage(tab, 2);
 
         Button(tab, "Purge History").Click();
         Assert.DoesNotContain(Api.Calls, c => c.StartsWith("DELETE"));
@@ -121,7 +121,7 @@ public class TabTests : ComponentTest
     public void Stale_ResetSendsTheMessage_AndTellsThePage()
     {
         var changes = 0;
-        Api.On(QueueRoute("stale"), new { Items = new[] { new { QueueId = "1009", Status = 1, HeartBeat = DateTimeOffset.Now.AddMinutes(-15) } }, TotalCount = 30 })
+        Api.On(QueueRoute("stale"), PageOf(30, new { QueueId = "1009", Status = 1, HeartBeat = DateTimeOffset.Now.AddMinutes(-15) }))
             .On(QueueRoute("messages/1009/reset", "POST"), () => changes == 0 ? HttpStatusCode.OK : throw new HttpRequestException("API down"))
             .On(QueueRoute("stale/reset", "POST"), new { Count = 30 });
         var tab = Render<StaleTab>(p => p.Add(t => t.QueueId, QueueId).Add(t => t.Api, Api.Client).Add(t => t.Snackbar, Snackbar)
@@ -137,7 +137,7 @@ public class TabTests : ComponentTest
         Button(tab, "Reset").Click();
         tab.WaitForAssertion(() => Assert.Contains("Failed: API down", SnackbarMessages));
 
-        tab.FindAll(".mud-pagination-item button").First(b => b.TextContent.Trim() == "2").Click();
+        GoToPage(tab, 2);
         Button(tab, "Reset All").Click();
         Button(tab, "Click Again to Confirm").Click();
         tab.WaitForAssertion(() => Assert.Contains("Reset 30 stale message(s).", SnackbarMessages));
