@@ -14,7 +14,7 @@ public class NavMenu : Microsoft.AspNetCore.Components.ComponentBase
             // highlighted on every page below the root, because it matches only the exact URL.
             __builder2.AddComponentParameter(3, "Href", (object)"");
             __builder2.AddComponentParameter(4, "Match", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.Routing.NavLinkMatch>(global::Microsoft.AspNetCore.Components.Routing.NavLinkMatch.All));
-            __builder2.AddComponentParameter(5, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M3 13h8V3H3v10zm0 8h8v-6H3v6zm10 0h8V11h-8v10zm0-18v6h8V3h-8z\"/>"));
+            __builder2.AddComponentParameter(5, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(global::MudBlazor.Icons.Material.Filled.Dashboard));
             __builder2.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddMarkupContent(7, "\r\n        Connections\r\n    ");
             }

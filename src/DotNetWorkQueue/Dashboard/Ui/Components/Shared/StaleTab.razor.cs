@@ -11,7 +11,7 @@ namespace DotNetWorkQueue.Dashboard.Ui.Components.Shared;
 // with paging, a per-row reset and a two-click "reset all".
 public class StaleTab : ComponentBase
 {
-    private const string ResetIcon = "<g><path d=\"M0,0h24v24H0V0z\" fill=\"none\"/></g><g><g><path d=\"M12,5V2L8,6l4,4V7c3.31,0,6,2.69,6,6c0,2.97-2.17,5.43-5,5.91v2.02c3.95-0.49,7-3.85,7-7.93C20,8.58,16.42,5,12,5z\"/><path d=\"M6,13c0-1.65,0.67-3.15,1.76-4.24L6.34,7.34C4.9,8.79,4,10.79,4,13c0,4.08,3.05,7.44,7,7.93v-2.02 C8.17,18.43,6,15.97,6,13z\"/></g></g>";
+    private const string ResetIcon = Icons.Material.Filled.RestartAlt;
 
     [Parameter] public Guid QueueId { get; set; }
     [Parameter] public IDashboardApiClient Api { get; set; } = null!;
