@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
@@ -27,28 +28,28 @@ public class EmptyLayout : LayoutComponentBase
         };
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<global::MudBlazor.MudThemeProvider>(0);
-        __builder.AddComponentParameter(1, "Theme", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.MudTheme>(_theme));
-        __builder.AddComponentParameter(2, "IsDarkMode", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudPopoverProvider>(4);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(5, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudDialogProvider>(6);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(7, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudSnackbarProvider>(8);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(9, "\r\n\r\n");
+        builder.OpenComponent<MudThemeProvider>(0);
+        builder.AddComponentParameter(1, "Theme", _theme);
+        builder.AddComponentParameter(2, "IsDarkMode", true);
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, "\r\n");
+        builder.OpenComponent<MudPopoverProvider>(4);
+        builder.CloseComponent();
+        builder.AddMarkupContent(5, "\r\n");
+        builder.OpenComponent<MudDialogProvider>(6);
+        builder.CloseComponent();
+        builder.AddMarkupContent(7, "\r\n");
+        builder.OpenComponent<MudSnackbarProvider>(8);
+        builder.CloseComponent();
+        builder.AddMarkupContent(9, "\r\n\r\n");
         // The wrapper reads the theme's CSS variables so the page body follows the dark palette,
         // and min-height keeps the background filling short pages.
-        __builder.OpenElement(10, "div");
-        __builder.AddAttribute(11, "class", "mud-theme-dark");
-        __builder.AddAttribute(12, "style", "background: var(--mud-palette-background); color: var(--mud-palette-text-primary); min-height: 100vh;");
-        __builder.AddContent(13, Body);
-        __builder.CloseElement();
+        builder.OpenElement(10, "div");
+        builder.AddAttribute(11, "class", "mud-theme-dark");
+        builder.AddAttribute(12, "style", "background: var(--mud-palette-background); color: var(--mud-palette-text-primary); min-height: 100vh;");
+        builder.AddContent(13, Body);
+        builder.CloseElement();
     }
 }

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
@@ -55,88 +56,88 @@ public class MainLayout : LayoutComponentBase
         };
     }
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The theme, popover, dialog and snackbar providers render even while _ready is false, so
         // they already exist once the layout appears.
-        __builder.OpenComponent<global::MudBlazor.MudThemeProvider>(0);
-        __builder.AddComponentParameter(1, "Theme", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.MudTheme>(_theme));
-        __builder.AddComponentParameter(2, "IsDarkMode", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(3, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudPopoverProvider>(4);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(5, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudDialogProvider>(6);
-        __builder.CloseComponent();
-        __builder.AddMarkupContent(7, "\r\n");
-        __builder.OpenComponent<global::MudBlazor.MudSnackbarProvider>(8);
-        __builder.CloseComponent();
+        builder.OpenComponent<MudThemeProvider>(0);
+        builder.AddComponentParameter(1, "Theme", _theme);
+        builder.AddComponentParameter(2, "IsDarkMode", true);
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, "\r\n");
+        builder.OpenComponent<MudPopoverProvider>(4);
+        builder.CloseComponent();
+        builder.AddMarkupContent(5, "\r\n");
+        builder.OpenComponent<MudDialogProvider>(6);
+        builder.CloseComponent();
+        builder.AddMarkupContent(7, "\r\n");
+        builder.OpenComponent<MudSnackbarProvider>(8);
+        builder.CloseComponent();
         // While this is false nothing from Body renders, so an unauthenticated user never sees
         // page content before the redirect.
         if (_ready) {
-            __builder.OpenComponent<global::MudBlazor.MudLayout>(9);
-            __builder.AddAttribute(10, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-                __builder2.OpenComponent<global::MudBlazor.MudAppBar>(11);
-                __builder2.AddComponentParameter(12, "Elevation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(1));
-                __builder2.AddAttribute(13, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
-                    __builder3.OpenComponent<global::MudBlazor.MudIconButton>(14);
-                    __builder3.AddComponentParameter(15, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(global::MudBlazor.Icons.Material.Filled.Menu));
-                    __builder3.AddComponentParameter(16, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Color>(global::MudBlazor.Color.Inherit));
-                    __builder3.AddComponentParameter(17, "Edge", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Edge>(global::MudBlazor.Edge.Start));
-                    __builder3.AddComponentParameter(18, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(ToggleDrawer))));
-                    __builder3.CloseComponent();
-                    __builder3.AddMarkupContent(19, "\r\n            ");
-                    __builder3.OpenComponent<global::MudBlazor.MudText>(20);
-                    __builder3.AddComponentParameter(21, "Typo", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(global::MudBlazor.Typo.h6));
-                    __builder3.AddComponentParameter(22, "Class", (object)"ml-3");
-                    __builder3.AddAttribute(23, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
-                        __builder4.AddContent(24, "DotNetWorkQueue Dashboard");
+            builder.OpenComponent<MudLayout>(9);
+            builder.AddAttribute(10, "ChildContent", (RenderFragment)(layout => {
+                layout.OpenComponent<MudAppBar>(11);
+                layout.AddComponentParameter(12, "Elevation", 1);
+                layout.AddAttribute(13, "ChildContent", (RenderFragment)(appBar => {
+                    appBar.OpenComponent<MudIconButton>(14);
+                    appBar.AddComponentParameter(15, "Icon", Icons.Material.Filled.Menu);
+                    appBar.AddComponentParameter(16, "Color", Color.Inherit);
+                    appBar.AddComponentParameter(17, "Edge", Edge.Start);
+                    appBar.AddComponentParameter(18, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleDrawer));
+                    appBar.CloseComponent();
+                    appBar.AddMarkupContent(19, "\r\n            ");
+                    appBar.OpenComponent<MudText>(20);
+                    appBar.AddComponentParameter(21, "Typo", Typo.h6);
+                    appBar.AddComponentParameter(22, "Class", "ml-3");
+                    appBar.AddAttribute(23, "ChildContent", (RenderFragment)(title => {
+                        title.AddContent(24, "DotNetWorkQueue Dashboard");
                     }
                     ));
-                    __builder3.CloseComponent();
-                    __builder3.AddMarkupContent(25, "\r\n            ");
-                    __builder3.OpenComponent<global::MudBlazor.MudSpacer>(26);
-                    __builder3.CloseComponent();
+                    appBar.CloseComponent();
+                    appBar.AddMarkupContent(25, "\r\n            ");
+                    appBar.OpenComponent<MudSpacer>(26);
+                    appBar.CloseComponent();
                     // The sign-out button appears only when login is enabled; with login disabled
                     // there is no session to end.
                     if (AuthConfig.IsEnabled)
                     {
-                        __builder3.OpenComponent<global::MudBlazor.MudIconButton>(27);
-                        __builder3.AddComponentParameter(28, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(global::MudBlazor.Icons.Material.Filled.Logout));
-                        __builder3.AddComponentParameter(29, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Color>(global::MudBlazor.Color.Inherit));
-                        __builder3.AddComponentParameter(30, "title", (object)"Sign out");
-                        __builder3.AddComponentParameter(31, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(Logout))));
-                        __builder3.CloseComponent();
+                        appBar.OpenComponent<MudIconButton>(27);
+                        appBar.AddComponentParameter(28, "Icon", Icons.Material.Filled.Logout);
+                        appBar.AddComponentParameter(29, "Color", Color.Inherit);
+                        appBar.AddComponentParameter(30, "title", "Sign out");
+                        appBar.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Logout));
+                        appBar.CloseComponent();
                     }
                 }
                 ));
-                __builder2.CloseComponent();
-                __builder2.AddMarkupContent(32, "\r\n        ");
-                __builder2.OpenComponent<global::MudBlazor.MudDrawer>(33);
-                __builder2.AddComponentParameter(34, "ClipMode", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.DrawerClipMode>(global::MudBlazor.DrawerClipMode.Always));
-                __builder2.AddComponentParameter(35, "Elevation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(2));
+                layout.CloseComponent();
+                layout.AddMarkupContent(32, "\r\n        ");
+                layout.OpenComponent<MudDrawer>(33);
+                layout.AddComponentParameter(34, "ClipMode", DrawerClipMode.Always);
+                layout.AddComponentParameter(35, "Elevation", 2);
                 // Two-way binding: when the drawer closes itself, OpenChanged writes the new state
                 // back to _drawerOpen so the menu button keeps toggling correctly.
-                __builder2.AddComponentParameter(36, "Open", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_drawerOpen));
-                __builder2.AddComponentParameter(37, "OpenChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<bool>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<bool>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _drawerOpen = __value, _drawerOpen))));
-                __builder2.AddAttribute(38, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
-                    __builder3.OpenComponent<global::DotNetWorkQueue.Dashboard.Ui.Components.Layout.NavMenu>(39);
-                    __builder3.CloseComponent();
+                layout.AddComponentParameter(36, "Open", _drawerOpen);
+                layout.AddComponentParameter(37, "OpenChanged", EventCallback.Factory.Create<bool>(this, value => _drawerOpen = value));
+                layout.AddAttribute(38, "ChildContent", (RenderFragment)(drawer => {
+                    drawer.OpenComponent<NavMenu>(39);
+                    drawer.CloseComponent();
                 }
                 ));
-                __builder2.CloseComponent();
-                __builder2.AddMarkupContent(40, "\r\n        ");
-                __builder2.OpenComponent<global::MudBlazor.MudMainContent>(41);
-                __builder2.AddComponentParameter(42, "Class", (object)"pt-16 pa-4");
-                __builder2.AddAttribute(43, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
-                    __builder3.AddContent(44, Body);
+                layout.CloseComponent();
+                layout.AddMarkupContent(40, "\r\n        ");
+                layout.OpenComponent<MudMainContent>(41);
+                layout.AddComponentParameter(42, "Class", "pt-16 pa-4");
+                layout.AddAttribute(43, "ChildContent", (RenderFragment)(content => {
+                    content.AddContent(44, Body);
                 }
                 ));
-                __builder2.CloseComponent();
+                layout.CloseComponent();
             }
             ));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
     }
 

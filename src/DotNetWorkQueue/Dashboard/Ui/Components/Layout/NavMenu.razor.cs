@@ -1,27 +1,32 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
+using MudBlazor;
+
 namespace DotNetWorkQueue.Dashboard.Ui.Components.Layout;
 
 /// <summary>
 /// Side navigation with one entry, Connections, which links to the app root.
 /// </summary>
-public class NavMenu : Microsoft.AspNetCore.Components.ComponentBase
+public class NavMenu : ComponentBase
 {
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<global::MudBlazor.MudNavMenu>(0);
-        __builder.AddAttribute(1, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
-            __builder2.OpenComponent<global::MudBlazor.MudNavLink>(2);
+        builder.OpenComponent<MudNavMenu>(0);
+        builder.AddAttribute(1, "ChildContent", (RenderFragment)(menu => {
+            menu.OpenComponent<MudNavLink>(2);
             // An empty Href resolves to the base URI. NavLinkMatch.All keeps the link from being
             // highlighted on every page below the root, because it matches only the exact URL.
-            __builder2.AddComponentParameter(3, "Href", (object)"");
-            __builder2.AddComponentParameter(4, "Match", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.Routing.NavLinkMatch>(global::Microsoft.AspNetCore.Components.Routing.NavLinkMatch.All));
-            __builder2.AddComponentParameter(5, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(global::MudBlazor.Icons.Material.Filled.Dashboard));
-            __builder2.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
-                __builder3.AddMarkupContent(7, "\r\n        Connections\r\n    ");
+            menu.AddComponentParameter(3, "Href", "");
+            menu.AddComponentParameter(4, "Match", NavLinkMatch.All);
+            menu.AddComponentParameter(5, "Icon", Icons.Material.Filled.Dashboard);
+            menu.AddAttribute(6, "ChildContent", (RenderFragment)(link => {
+                link.AddMarkupContent(7, "\r\n        Connections\r\n    ");
             }
             ));
-            __builder2.CloseComponent();
+            menu.CloseComponent();
         }
         ));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }
