@@ -51,7 +51,7 @@ public class Login : ComponentBase
             container.AddAttribute(9, "ChildContent", (RenderFragment)(paper =>
             {
                 paper.OpenComponent<MudStack>(10);
-                paper.AddComponentParameter(11, "AlignItems", (AlignItems?)AlignItems.Center);
+                paper.AddComponentParameter(11, "AlignItems", AlignItems.Center);
                 paper.AddComponentParameter(12, "Class", "mb-4");
                 paper.AddAttribute(13, "ChildContent", (RenderFragment)(stack =>
                 {

@@ -80,7 +80,7 @@ public class ConsumersTab : ComponentBase
         }
 
         builder.OpenComponent<MudTable<ConsumerInfoResponse>>(18);
-        builder.AddComponentParameter(19, "Items", (IEnumerable<ConsumerInfoResponse>) _consumers);
+        builder.AddComponentParameter(19, "Items", _consumers);
         builder.AddComponentParameter(20, "Dense", true);
         builder.AddComponentParameter(21, "Hover", true);
         builder.AddComponentParameter(22, "Elevation", 0);

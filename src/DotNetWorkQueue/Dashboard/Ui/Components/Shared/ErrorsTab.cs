@@ -47,7 +47,7 @@ public class ErrorsTab : ComponentBase
     {
         builder.OpenComponent<MudStack>(0);
         builder.AddComponentParameter(1, "Row", true);
-        builder.AddComponentParameter(2, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(2, "AlignItems", AlignItems.Center);
         builder.AddComponentParameter(3, "Spacing", 3);
         builder.AddComponentParameter(4, "Class", "mb-4");
         builder.AddAttribute(5, "ChildContent", (RenderFragment)(header =>
@@ -106,7 +106,7 @@ public class ErrorsTab : ComponentBase
         builder.OpenComponent<MudTable<ErrorMessageResponse>>(36);
         // _errors is null until the first load succeeds, and it stays null when the API returns no
         // Items. MudTable is given that null as it is.
-        builder.AddComponentParameter(37, "Items", (IEnumerable<ErrorMessageResponse>)_errors);
+        builder.AddComponentParameter(37, "Items", _errors);
         builder.AddComponentParameter(38, "Loading", _loading);
         builder.AddComponentParameter(39, "Dense", true);
         builder.AddComponentParameter(40, "Hover", true);

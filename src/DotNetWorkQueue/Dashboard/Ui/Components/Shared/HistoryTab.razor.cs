@@ -58,7 +58,7 @@ public class HistoryTab : ComponentBase
     {
         builder.OpenComponent<MudStack>(0);
         builder.AddComponentParameter(1, "Row", true);
-        builder.AddComponentParameter(2, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(2, "AlignItems", AlignItems.Center);
         builder.AddComponentParameter(3, "Spacing", 3);
         builder.AddComponentParameter(4, "Class", "mb-4");
         builder.AddAttribute(5, "ChildContent", (RenderFragment)(toolbar =>
@@ -86,37 +86,37 @@ public class HistoryTab : ComponentBase
             toolbar.AddAttribute(20, "ChildContent", (RenderFragment)(select =>
             {
                 select.OpenComponent<MudSelectItem<int?>>(21);
-                select.AddComponentParameter(22, "Value", (int?)null);
+                select.AddComponentParameter(22, "Value", null);
                 select.AddAttribute(23, "ChildContent", (RenderFragment)(item => item.AddContent(24, "All")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(25);
-                select.AddComponentParameter(26, "Value", (int?)0);
+                select.AddComponentParameter(26, "Value", 0);
                 select.AddAttribute(27, "ChildContent", (RenderFragment)(item => item.AddContent(28, "Enqueued")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(29);
-                select.AddComponentParameter(30, "Value", (int?)1);
+                select.AddComponentParameter(30, "Value", 1);
                 select.AddAttribute(31, "ChildContent", (RenderFragment)(item => item.AddContent(32, "Processing")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(33);
-                select.AddComponentParameter(34, "Value", (int?)2);
+                select.AddComponentParameter(34, "Value", 2);
                 select.AddAttribute(35, "ChildContent", (RenderFragment)(item => item.AddContent(36, "Complete")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(37);
-                select.AddComponentParameter(38, "Value", (int?)3);
+                select.AddComponentParameter(38, "Value", 3);
                 select.AddAttribute(39, "ChildContent", (RenderFragment)(item => item.AddContent(40, "Error")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(41);
-                select.AddComponentParameter(42, "Value", (int?)4);
+                select.AddComponentParameter(42, "Value", 4);
                 select.AddAttribute(43, "ChildContent", (RenderFragment)(item => item.AddContent(44, "Deleted")));
                 select.CloseComponent();
 
                 select.OpenComponent<MudSelectItem<int?>>(45);
-                select.AddComponentParameter(46, "Value", (int?)5);
+                select.AddComponentParameter(46, "Value", 5);
                 select.AddAttribute(47, "ChildContent", (RenderFragment)(item => item.AddContent(48, "Expired")));
                 select.CloseComponent();
             }));
@@ -148,7 +148,7 @@ public class HistoryTab : ComponentBase
         }
 
         builder.OpenComponent<MudTable<HistoryResponse>>(62);
-        builder.AddComponentParameter(63, "Items", (IEnumerable<HistoryResponse>?)_records);
+        builder.AddComponentParameter(63, "Items", _records);
         builder.AddComponentParameter(64, "Loading", _loading);
         builder.AddComponentParameter(65, "Dense", true);
         builder.AddComponentParameter(66, "Hover", true);
@@ -205,9 +205,9 @@ public class HistoryTab : ComponentBase
             row.AddAttribute(102, "ChildContent", (RenderFragment)(cell =>
             {
                 cell.OpenComponent<MudChip<string>>(103);
-                cell.AddComponentParameter(104, "Color", (Color?)StatusColor(context.Status));
-                cell.AddComponentParameter(105, "Size", (Size?)Size.Small);
-                cell.AddComponentParameter(106, "Variant", (Variant?)Variant.Filled);
+                cell.AddComponentParameter(104, "Color", StatusColor(context.Status));
+                cell.AddComponentParameter(105, "Size", Size.Small);
+                cell.AddComponentParameter(106, "Variant", Variant.Filled);
                 cell.AddAttribute(107, "ChildContent", (RenderFragment)(chip => chip.AddContent(108, context.StatusName)));
                 cell.CloseComponent();
             }));

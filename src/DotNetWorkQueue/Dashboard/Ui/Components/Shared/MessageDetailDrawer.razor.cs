@@ -73,7 +73,7 @@ public class MessageDetailDrawer : ComponentBase
             {
                 header.OpenComponent<MudStack>(10);
                 header.AddComponentParameter(11, "Row", true);
-                header.AddComponentParameter(12, "AlignItems", (AlignItems?)AlignItems.Center);
+                header.AddComponentParameter(12, "AlignItems", AlignItems.Center);
                 header.AddComponentParameter(13, "Style", "width: 100%;");
                 header.AddAttribute(14, "ChildContent", (RenderFragment)(stack =>
                 {
@@ -161,9 +161,9 @@ public class MessageDetailDrawer : ComponentBase
                 item.AddAttribute(67, "ChildContent", (RenderFragment)(t => t.AddContent(68, "Status")));
                 item.CloseComponent();
                 item.OpenComponent<MudChip<string>>(70);
-                item.AddComponentParameter(71, "Size", (Size?)Size.Small);
-                item.AddComponentParameter(72, "Color", (Color?)GetStatusColor(message.Status));
-                item.AddComponentParameter(73, "Variant", (Variant?)Variant.Filled);
+                item.AddComponentParameter(71, "Size", Size.Small);
+                item.AddComponentParameter(72, "Color", GetStatusColor(message.Status));
+                item.AddComponentParameter(73, "Variant", Variant.Filled);
                 item.AddAttribute(74, "ChildContent", (RenderFragment)(t => t.AddContent(75, GetStatusName(message.Status))));
                 item.CloseComponent();
             }));

@@ -51,7 +51,7 @@ public class MessagesTab : ComponentBase
     {
         builder.OpenComponent<MudStack>(0);
         builder.AddComponentParameter(1, "Row", true);
-        builder.AddComponentParameter(2, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(2, "AlignItems", AlignItems.Center);
         builder.AddComponentParameter(3, "Spacing", 3);
         builder.AddComponentParameter(4, "Class", "mb-4");
         // Sequence numbers are literal and unique across the whole tree so the diff stays stable
@@ -99,7 +99,7 @@ public class MessagesTab : ComponentBase
         }
 
         builder.OpenComponent<MudTable<MessageResponse>>(50);
-        builder.AddComponentParameter(51, "Items", (IEnumerable<MessageResponse>?)_messages);
+        builder.AddComponentParameter(51, "Items", _messages);
         builder.AddComponentParameter(52, "Loading", _loading);
         builder.AddComponentParameter(53, "Dense", true);
         builder.AddComponentParameter(54, "Hover", true);
@@ -146,18 +146,18 @@ public class MessagesTab : ComponentBase
                 if (IsDelayed(context))
                 {
                     cell.OpenComponent<MudChip<string>>(98);
-                    cell.AddComponentParameter(99, "Size", (Size?)Size.Small);
-                    cell.AddComponentParameter(100, "Color", (Color?)Color.Secondary);
-                    cell.AddComponentParameter(101, "Variant", (Variant?)Variant.Filled);
+                    cell.AddComponentParameter(99, "Size", Size.Small);
+                    cell.AddComponentParameter(100, "Color", Color.Secondary);
+                    cell.AddComponentParameter(101, "Variant", Variant.Filled);
                     cell.AddComponentParameter(102, "Icon", DelayedIcon);
                     cell.AddAttribute(103, "ChildContent", (RenderFragment)(chip => chip.AddMarkupContent(104, "Delayed")));
                     cell.CloseComponent();
                     return;
                 }
                 cell.OpenComponent<MudChip<string>>(105);
-                cell.AddComponentParameter(106, "Size", (Size?)Size.Small);
-                cell.AddComponentParameter(107, "Color", (Color?)GetStatusColor(context.Status));
-                cell.AddComponentParameter(108, "Variant", (Variant?)Variant.Filled);
+                cell.AddComponentParameter(106, "Size", Size.Small);
+                cell.AddComponentParameter(107, "Color", GetStatusColor(context.Status));
+                cell.AddComponentParameter(108, "Variant", Variant.Filled);
                 cell.AddAttribute(109, "ChildContent", (RenderFragment)(chip => chip.AddContent(110, GetStatusName(context.Status))));
                 cell.CloseComponent();
             }));

@@ -102,7 +102,7 @@ public class StaleTab : ComponentBase
         }
 
         builder.OpenComponent<MudTable<MessageResponse>>(36);
-        builder.AddComponentParameter(37, "Items", (IEnumerable<MessageResponse>?)_messages);
+        builder.AddComponentParameter(37, "Items", _messages);
         builder.AddComponentParameter(38, "Loading", _loading);
         builder.AddComponentParameter(39, "Dense", true);
         builder.AddComponentParameter(40, "Hover", true);
@@ -158,9 +158,9 @@ public class StaleTab : ComponentBase
             row.AddAttribute(76, "ChildContent", (RenderFragment)(cell =>
             {
                 cell.OpenComponent<MudChip<string>>(77);
-                cell.AddComponentParameter(78, "Size", (Size?)Size.Small);
-                cell.AddComponentParameter(79, "Color", (Color?)Color.Warning);
-                cell.AddComponentParameter(80, "Variant", (Variant?)Variant.Filled);
+                cell.AddComponentParameter(78, "Size", Size.Small);
+                cell.AddComponentParameter(79, "Color", Color.Warning);
+                cell.AddComponentParameter(80, "Variant", Variant.Filled);
                 cell.AddAttribute(81, "ChildContent", (RenderFragment)(chip =>
                 {
                     chip.AddContent(82, GetStatusName(context.Status));
